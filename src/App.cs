@@ -51,7 +51,7 @@ public partial class App : Application
         System.Windows.Forms.Application.EnableVisualStyles();
 
         // Load settings.
-        Settings = AppSettings.Load(out var loadProblem);
+        Settings = AppSettings.Load(out var loadProblem, backupBrokenFile: true);
         Log.Info($"Glimp {Version} started");
 
         // Settings are loaded first because the tray and hotkey setup below read them.

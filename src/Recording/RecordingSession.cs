@@ -246,7 +246,7 @@ public sealed class RecordingSession
             // The first frame doubles as the thumbnail.
             Image = first ?? _area.Image, FilePath = _path, CreatedAt = DateTime.Now,
             WorkArea = _area.WorkArea, Scale = _area.Scale,
-            Kind = _gif ? CaptureKind.Gif : CaptureKind.Mp4,
+            Kind = _gif ? CaptureKind.Gif : CaptureKind.Video,
             ThumbnailPath = thumb
         };
         CaptureHistory.Add(item);

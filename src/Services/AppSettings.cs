@@ -75,7 +75,7 @@ public sealed class AppSettings
     public static string DefaultSaveFolder() =>
         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyPictures), "Glimp");
 
-    public static AppSettings Load(out string? error, bool backupBrokenFile = false)
+    public static AppSettings Load(out string? error, bool backupBrokenFile = false, bool save = true)
     {
         error = null;
         // Checked before anything is written. The Save at the end of Load creates the file, so
@@ -155,7 +155,7 @@ public sealed class AppSettings
             loaded.LastCaptureArea = null;
         // Rewrites the file with the normalized values and every current property, so missing keys
         // appear with their defaults. Unknown keys are written back through Legacy.
-        loaded.Save();
+        if (save) loaded.Save();
         return loaded;
     }
 

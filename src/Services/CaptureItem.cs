@@ -32,9 +32,9 @@ public sealed class CaptureItem
 
     public CaptureKind Kind { get; init; }
     /// <summary>
-    /// Every CaptureKind value other than Screenshot counts as a recording.
+    /// Every CaptureKind value other than Image counts as a recording.
     /// </summary>
-    public bool IsRecording => Kind != CaptureKind.Screenshot;
+    public bool IsRecording => Kind != CaptureKind.Image;
 
     /// <summary>96-DPI scale (0.2.30), so the editor/pin can reopen the capture down-scaled to
     /// logical size and render at the display's native pixel density. 1.0 = saved as captured.</summary>

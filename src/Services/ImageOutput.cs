@@ -205,9 +205,9 @@ public static class ImageOutput
         encoder.Frames.Add(BitmapFrame.Create(image));
         encoder.Save(pngStream);
         pngStream.Position = 0;
-        // convert: false exposes the stream only under the "PNG" format name, next to the bitmap
+        // autoConvert: false exposes the stream only under the "PNG" format name, next to the bitmap
         // from SetImage.
-        data.SetData("PNG", pngStream, convert: false);
+        data.SetData("PNG", pngStream, autoConvert: false);
 
         // Another application may hold the clipboard for a moment (a screenshot tool, a remote
         // desktop client). Retry briefly instead of failing on the first attempt. And if it stays

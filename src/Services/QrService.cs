@@ -1,3 +1,6 @@
+using ZXing;
+using ZXing.Common;
+
 namespace Glimp.Services;
 
 /// <summary>
@@ -5,6 +8,21 @@ namespace Glimp.Services;
 /// </summary>
 public static class QrService
 {
+    /// <summary>
+    /// The text of every code ZXing finds in 32-bit BGRA pixels (rows top-down, no padding); an
+    /// empty list when there is none.
+    /// </summary>
+    public static List<string> Decode(byte[] bgra, int width, int height)
+    {
+        var reader = new BarcodeReaderGeneric
+        {
+            // A capture is a small, sharp screen area, so the slower, thorough search is affordable.
+            Options = new DecodingOptions { TryHarder = true },
+        };
+        var source = new RGBLuminanceSource(bgra, width, height, RGBLuminanceSource.BitmapFormat.BGRA32);
+        return reader.DecodeMultiple(source)?.Select(r => r.Text).ToList() ?? [];
+    }
+
     /// <summary>True when the decoded text is an http(s) link that should become clickable.</summary>
     public static bool IsWebLink(string text, out Uri? uri)
     {

@@ -247,7 +247,7 @@ public static class UpdateService
         // The signature is part of getting a release, because version, sha256 and url
         // together decide both what is downloaded and what is executed. Refusing an
         // unsigned file is what makes "a compromised feed cannot push code" true.
-        if (!manifest.HasValidSignature("MFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAECB6bt8VuAu0KUzxZxE03zVs1CJYu5AuU4MH05DB5LTYYFjg6adeGRZ8GNT3SuYsrGBKhlcW34f6WDFj6IVIB+A=="))
+        if (!manifest.HasValidSignature(UpdateKey.PublicKey))
             throw new UpdateException("latest.json is not signed with the Glimp release key, so it was ignored.");
 
         return manifest;
@@ -537,4 +537,33 @@ public static class UpdateService
             }
         }
     }
+}
+
+/// <summary>Where the in-app updater is on its update-check lifecycle.</summary>
+public enum UpdateState
+{
+    /// <summary>
+    /// Idle is the default zero value, before any check has started.
+    /// </summary>
+    Idle,
+    Checking,
+    UpToDate,
+    Available,
+    Downloading,
+    Installing,
+    Failed,
+}
+
+/// <summary>
+/// Hardcoded public key used to verify signed update manifests, as a
+/// Base64-DER X.509 SubjectPublicKeyInfo.
+/// </summary>
+internal static class UpdateKey
+{
+    /// <summary>
+    /// This must match the key that signs update manifests. Changing it requires the matching
+    /// private key.
+    /// </summary>
+    public const string PublicKey =
+        "MFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAECB6bt8VuAu0KUzxZxE03zVs1CJYu5AuU4MH05DB5LTYYFjg6adeGRZ8GNT3SuYsrGBKhlcW34f6WDFj6IVIB+A==";
 }

@@ -507,12 +507,12 @@ public partial class SettingsWindow : Window
     {
         AddonGrid.Children.Clear();
         var active = Addons.ActiveCount;
-        AddonCount.Text = $"{active} of {Addons.Max} on";
+        AddonCount.Text = $"{active} of {Addons.MaxActive} on";
 
         foreach (var addon in Addons.All)
         {
             var on = Addons.IsOn(addon.Id);
-            var allowed = on || active < Addons.Max;
+            var allowed = on || active < Addons.MaxActive;
 
             var badge = new Border
             {
@@ -655,7 +655,7 @@ public partial class SettingsWindow : Window
             // Installs when an update is known, otherwise checks. This matches the button text set
             // in UpdateUpdateCard.
             if (UpdateService.Available is not null) await UpdateService.InstallAsync();
-            else await UpdateService.CheckAsync(userInitiated: true);
+            else await UpdateService.CheckAsync(manual: true);
         }
         catch (Exception ex) { Log.Error("Update button failed", ex); }
     }

@@ -205,7 +205,7 @@ public partial class TrayMenu
     private void OpenEditor_Click(object sender, RoutedEventArgs e) =>
         Run(TrayIcon.OpenImageInEditor);
     private void Clipboard_Click(object sender, RoutedEventArgs e) =>
-        Run(() => ClipboardWindow.Toggle(viaHotkey: false));
+        Run(() => ClipboardWindow.Toggle(pasteIntoActiveWindow: false));
     private void Folder_Click(object sender, RoutedEventArgs e) =>
         Run(TrayIcon.OpenScreenshotsFolder);
     private void Settings_Click(object sender, RoutedEventArgs e) =>
