@@ -56,7 +56,11 @@ public sealed class CaptureOverlay : Window
     readonly Rectangle _screen;
     readonly byte[] _pixels;
     readonly List<WindowInfo> _windows;
-    readonly TaskCompletionSource<Rectangle?> _done = new();
+    /// <summary>
+    /// Completed from the Closed event; its continuations (saving, the clipboard, new windows) run
+    /// afterwards from the dispatcher, not inside the closing window's event.
+    /// </summary>
+    readonly TaskCompletionSource<Rectangle?> _done = new(TaskCreationOptions.RunContinuationsAsynchronously);
 
     readonly Canvas _surface;
     readonly RectangleGeometry _hole = new();
@@ -144,6 +148,10 @@ public sealed class CaptureOverlay : Window
         {
             Width = screen.Width,
             Height = screen.Height,
+            // Pinned to the window's corner, so picture pixel (0, 0) is the screen's first pixel
+            // even when the shrunk canvas and the window differ by a rounding.
+            HorizontalAlignment = HorizontalAlignment.Left,
+            VerticalAlignment = VerticalAlignment.Top,
             ClipToBounds = true,
             Children = { picture, shade, _outline, _across, _down, _lens, _lensCentre, _label, _prompt },
         };
@@ -151,8 +159,10 @@ public sealed class CaptureOverlay : Window
 
         SourceInitialized += (_, _) =>
         {
-            // Out of Alt+Tab and the taskbar, like Glimp's other floating windows.
+            // Out of Alt+Tab and the taskbar, and out of any recording running underneath, like
+            // Glimp's other floating windows; what it shows is the screen as it was anyway.
             WindowHelper.MakeToolWindow(this);
+            ScreenGrabber.ExcludeFromCapture(this);
             WindowHelper.Place(this, _screen);
         };
         // The window takes the scale of the monitor that holds most of it, which placing it may

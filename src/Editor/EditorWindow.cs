@@ -83,6 +83,7 @@ public sealed class EditorWindow : Window
     private Annotation? _selected;
     private Annotation? _drawing;
     private bool _moved;
+    /// <summary>The document as it was when the current drag began.</summary>
     private State? _before;
     private Point _last;
     private Point? _cropStart;
@@ -91,6 +92,8 @@ public sealed class EditorWindow : Window
     private TextBox? _textBox;
     private bool _editingIsNew;
     private string _editingOriginal = "";
+    /// <summary>The document as it was when the current text edit began.</summary>
+    private State? _editBefore;
 
     // The view: _surface > Viewbox > _frame (backdrop) > _viewport (crop window) > _canvas.
     private readonly Grid _surface = new();
@@ -246,6 +249,8 @@ public sealed class EditorWindow : Window
         {
             Stretch = Stretch.Uniform,
             StretchDirection = StretchDirection.DownOnly,
+            HorizontalAlignment = HorizontalAlignment.Center,
+            VerticalAlignment = VerticalAlignment.Center,
             Margin = new Thickness(16),
             Child = _frame,
         });
@@ -253,7 +258,11 @@ public sealed class EditorWindow : Window
         _surface.MouseMove += OnMouseMove;
         _surface.MouseLeftButtonUp += (_, _) => _surface.ReleaseMouseCapture();
         // Every drag ends here, on release or when Windows takes the mouse away mid-drag.
-        _surface.LostMouseCapture += (_, _) => EndDrag();
+        // Only the surface's own capture: a text box selecting text inside it bubbles the event too.
+        _surface.LostMouseCapture += (_, e) =>
+        {
+            if (e.OriginalSource == _surface) EndDrag();
+        };
 
         var root = new DockPanel();
         DockPanel.SetDock(bars, Dock.Top);
@@ -546,6 +555,7 @@ public sealed class EditorWindow : Window
     /// <summary>Finishes whatever the mouse was dragging and records it as one undo step.</summary>
     private void EndDrag()
     {
+        if (_before is null && _cropDrag is null) return;
         if (_drawing is not null)
         {
             // A shape from a click has no size; a pen click is still a dot, so it stays.
@@ -599,7 +609,7 @@ public sealed class EditorWindow : Window
     private void BeginTextEdit(TextAnnotation label, bool isNew)
     {
         // Taken before IsEditing is set, so undo never brings back a label stuck in editing.
-        _before = Snapshot();
+        _editBefore = Snapshot();
         if (isNew) _annotations.Add(label);
         label.IsEditing = true;
         _editing = label;
@@ -653,8 +663,8 @@ public sealed class EditorWindow : Window
         if (empty) _annotations.Remove(label);
         // A new label left empty, or an old one left as it was, changed nothing.
         bool changed = _editingIsNew ? !empty : label.Text != _editingOriginal;
-        if (changed && _before is not null) Commit(_before);
-        _before = null;
+        if (changed && _editBefore is not null) Commit(_editBefore);
+        _editBefore = null;
         DrawMarks();
         _surface.Focus();
     }

@@ -785,7 +785,7 @@ public static class ClipboardHistory
     /// <summary>
     /// Makes a frozen bitmap that owns its own copy of the pixels.
     /// </summary>
-    private static BitmapSource Detach(BitmapSource source)
+    internal static BitmapSource Detach(BitmapSource source)
     {
         // Converting to Bgra32 first makes the stride always width × 4. The copy is stamped at 96
         // DPI whatever the source used.

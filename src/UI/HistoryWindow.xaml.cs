@@ -229,7 +229,7 @@ public partial class HistoryWindow : Window
 
         try
         {
-            EditorWindow.Open(LoadImage(entry.Path), entry.Path, entry.Scale);
+            EditorWindow.Open(TrayIcon.LoadImage(entry.Path), entry.Path, entry.Scale);
         }
         catch (Exception ex)
         {
@@ -237,27 +237,6 @@ public partial class HistoryWindow : Window
             Log.Error($"Could not open {entry.Path} from the history", ex);
             App.Tray?.Notify("Could not open the capture", ex.Message + " (details in glimp.log)", warning: true);
         }
-    }
-
-    /// <summary>
-    /// Reads an image file fully into memory, so the file isn't locked while the editor has it.
-    /// It is converted to Bgra32 at 96 DPI, the same shape a fresh capture has: a PNG saved
-    /// without alpha decodes as Bgr24, and a JPEG stamped at 72 DPI would lay out a third larger.
-    /// </summary>
-    static BitmapSource LoadImage(string path)
-    {
-        using var stream = File.OpenRead(path);
-        var frame = BitmapDecoder.Create(stream, BitmapCreateOptions.PreservePixelFormat,
-            BitmapCacheOption.OnLoad).Frames[0];
-        var normal = new FormatConvertedBitmap(frame, PixelFormats.Bgra32, null, 0);
-
-        var stride = normal.PixelWidth * 4;
-        var pixels = new byte[stride * normal.PixelHeight];
-        normal.CopyPixels(pixels, stride, 0);
-        var image = BitmapSource.Create(normal.PixelWidth, normal.PixelHeight, 96, 96,
-            PixelFormats.Bgra32, null, pixels, stride);
-        image.Freeze();
-        return image;
     }
 
     /// <summary>Forgets the entry; the file itself stays where it is.</summary>
@@ -298,10 +277,6 @@ public partial class HistoryWindow : Window
         e.Handled = true;
         OpenRow(row);
     }
-
-    void MenuOpen_Click(object sender, RoutedEventArgs e) => OpenRow(SelectedRow);
-
-    void MenuRemove_Click(object sender, RoutedEventArgs e) => RemoveRow(SelectedRow);
 
     void Clear_Click(object sender, RoutedEventArgs e)
     {

@@ -96,6 +96,7 @@ public partial class QuickAccessWindow : Window
             // The tool-window styling needs the native handle, which exists from SourceInitialized
             // on, before the first show.
             WindowHelper.MakeToolWindow(this, dragEnabled: true);
+            ScreenGrabber.ExcludeFromCapture(this);
             QuickAccessManager.Reflow();
         };
 

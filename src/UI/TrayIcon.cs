@@ -204,23 +204,15 @@ public sealed class TrayIcon : IDisposable
 
     /// <summary>
     /// Decodes the whole file before the stream closes (OnLoad), so the file is not locked while
-    /// the editor has it; a GIF gives its first frame. The pixels become Bgra32 at 96 DPI, the
-    /// shape of a fresh capture: a JPEG stamped at 72 DPI would otherwise lay out at
-    /// 96 / 72 = 1.33 times its size, and a 24-bit or palette image has no alpha to draw on.
+    /// the editor has it; a GIF gives its first frame. Detach makes it Bgra32 at 96 DPI, the shape
+    /// of a fresh capture: a JPEG stamped at 72 DPI would otherwise lay out at 96 / 72 = 1.33
+    /// times its size.
     /// </summary>
-    private static BitmapSource LoadImage(string path)
+    internal static BitmapSource LoadImage(string path)
     {
-        BitmapSource frame;
-        using (var stream = File.OpenRead(path))
-            frame = BitmapFrame.Create(stream, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.OnLoad);
-        var bgra = new FormatConvertedBitmap(frame, PixelFormats.Bgra32, null, 0);
-        var stride = bgra.PixelWidth * 4;
-        var pixels = new byte[stride * bgra.PixelHeight];
-        bgra.CopyPixels(pixels, stride, 0);
-        var image = BitmapSource.Create(bgra.PixelWidth, bgra.PixelHeight, 96, 96,
-            PixelFormats.Bgra32, null, pixels, stride);
-        image.Freeze();
-        return image;
+        using var stream = File.OpenRead(path);
+        return ClipboardHistory.Detach(
+            BitmapFrame.Create(stream, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.OnLoad));
     }
 
     /// <summary>Opens the screenshots folder, creating it first if nothing was saved yet.</summary>
@@ -265,20 +257,9 @@ public sealed class TrayIcon : IDisposable
         }
     }
 
-    /// <summary>
-    /// Opens a file or folder the way a double-click in Explorer would. A fresh Windows may have
-    /// no app for .json; such a file opens in Notepad instead of failing.
-    /// </summary>
+    /// <summary>Opens a file or folder the way a double-click in Explorer would.</summary>
     private static void ShellOpen(string path)
     {
-        try
-        {
-            Process.Start(new ProcessStartInfo(path) { UseShellExecute = true });
-        }
-        // 1155 is ERROR_NO_ASSOCIATION: no app is registered for the file's extension.
-        catch (System.ComponentModel.Win32Exception ex) when (ex.NativeErrorCode == 1155)
-        {
-            Process.Start(new ProcessStartInfo("notepad.exe", $"\"{path}\"") { UseShellExecute = true });
-        }
+        Process.Start(new ProcessStartInfo(path) { UseShellExecute = true });
     }
 }
