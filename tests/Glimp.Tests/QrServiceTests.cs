@@ -41,7 +41,7 @@ public class QrServiceTests
     [InlineData("https://example.com/a", true)]
     [InlineData("http://example.com", true)]
     [InlineData("ftp://example.com/file", false)]
-    [InlineData("https://example.com\nsecond line", false)]
+    [InlineData("https://example.com/\nhttps://example.org/", false)]
     public void IsWebLink_AcceptsSingleLineHttpOnly(string text, bool expected) =>
         Assert.Equal(expected, QrService.IsWebLink(text, out _));
 }

@@ -40,13 +40,14 @@ public class StitcherTests
     [Fact]
     public void Add_CountsOnlyTheScrolledLines_BetweenAStillHeaderAndFooter()
     {
+        // Still parts this tall line up only when they are left out of the matching.
         var stitcher = new Stitcher(W, H, 1.0);
 
-        stitcher.Add(View(0, 30, 20));
-        Assert.Equal(StitchResult.Added, stitcher.Add(View(50, 30, 20)));
-        Assert.Equal((250, 50), (stitcher.TotalHeight, stitcher.LastShift));
-        Assert.Equal(StitchResult.Added, stitcher.Add(View(90, 30, 20)));
-        Assert.Equal((290, 40), (stitcher.TotalHeight, stitcher.LastShift));
+        stitcher.Add(View(0, 60, 60));
+        Assert.Equal(StitchResult.Added, stitcher.Add(View(40, 60, 60)));
+        Assert.Equal((240, 40), (stitcher.TotalHeight, stitcher.LastShift));
+        Assert.Equal(StitchResult.Added, stitcher.Add(View(70, 60, 60)));
+        Assert.Equal((270, 30), (stitcher.TotalHeight, stitcher.LastShift));
     }
 
     [Fact]
@@ -66,6 +67,10 @@ public class StitcherTests
         caret[51 * Row + 40] ^= 0xFF;
         Assert.Equal(StitchResult.NoChange, stitcher.Add(caret));
         Assert.Equal(StitchResult.NoMatch, stitcher.Add(Noise(W, H, 3)));
+        // A popup over the lower part: the frame lines up with too little of the last one.
+        var popup = View(40);
+        Buffer.BlockCopy(Still, 0, popup, 80 * Row, 120 * Row);
+        Assert.Equal(StitchResult.NoMatch, stitcher.Add(popup));
 
         Assert.Equal(StitchResult.Added, stitcher.Add(View(40)));
         Assert.Equal(240, stitcher.TotalHeight);
