@@ -97,8 +97,13 @@ public sealed class CaptureOverlay : Window
         _pixels = pixels;
         _promptText = prompt;
         // Listed now, before the overlay shows, so it never offers itself; topmost first, so the
-        // first window that holds a point is the one the user saw there.
-        _windows = mode == OverlayMode.Capture ? WindowFinder.GetVisibleWindows() : [];
+        // first window that holds a point is the one the user saw there. Glimp's own bars and
+        // frames are left out of the picture (ExcludeFromCapture), so they are not offered either.
+        _windows = mode == OverlayMode.Capture
+            ? WindowFinder.GetVisibleWindows()
+                .Where(w => NativeMethods.GetWindowThreadProcessId(w.Handle, out uint pid) == 0 || pid != Environment.ProcessId)
+                .ToList()
+            : [];
 
         WindowStyle = WindowStyle.None;
         ResizeMode = ResizeMode.NoResize;

@@ -180,11 +180,14 @@ public sealed class KeyOverlay
     /// </summary>
     public void DrawInto(byte[] bgra, Rectangle region, int width, int height, bool showClicks)
     {
-        long now = Environment.TickCount64;
+        long now;
         (Point At, long Ms)[] clicks;
         string? shortcut;
         lock (_gate)
         {
+            // Read under the lock, so no click the hook notes meanwhile is younger than now: a
+            // negative age would give an alpha over 255, which Color.FromArgb refuses.
+            now = Environment.TickCount64;
             clicks = showClicks ? _clicks.Where(c => now - c.Ms < ClickMs && region.Contains(c.At)).ToArray() : [];
             shortcut = now - _shortcutMs < ShortcutMs ? _shortcut : null;
         }
