@@ -97,11 +97,13 @@ public sealed class CaptureOverlay : Window
         _pixels = pixels;
         _promptText = prompt;
         // Listed now, before the overlay shows, so it never offers itself; topmost first, so the
-        // first window that holds a point is the one the user saw there. Glimp's own bars and
-        // frames are left out of the picture (ExcludeFromCapture), so they are not offered either.
+        // first window that holds a point is the one the user saw there. Windows kept out of the
+        // picture (WDA_EXCLUDEFROMCAPTURE: Glimp's own bars, frames and cards, or another app's)
+        // are not offered either; a pinned capture or the editor is in the picture, so it is offered.
         _windows = mode == OverlayMode.Capture
             ? WindowFinder.GetVisibleWindows()
-                .Where(w => NativeMethods.GetWindowThreadProcessId(w.Handle, out uint pid) == 0 || pid != Environment.ProcessId)
+                .Where(w => !NativeMethods.GetWindowDisplayAffinity(w.Handle, out uint affinity)
+                    || affinity != NativeMethods.WDA_EXCLUDEFROMCAPTURE)
                 .ToList()
             : [];
 

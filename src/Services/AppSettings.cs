@@ -115,8 +115,11 @@ public sealed class AppSettings
                     }
                 }
 
-                // Hard parse failure or read exception: degrade to defaults but keep the old file intact.
-                return new AppSettings();
+                // Hard parse failure or read exception: degrade to defaults but keep the old file
+                // intact. The default add-ons are filled in here too, since nothing is saved.
+                var defaults = new AppSettings();
+                MigrateAddons(defaults);
+                return defaults;
             }
         }
 

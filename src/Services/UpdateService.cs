@@ -387,6 +387,8 @@ public static class UpdateService
         // because the manifest may give the hex in upper case.
         if (total != manifest.Size || !string.Equals(actual, manifest.Sha256, StringComparison.OrdinalIgnoreCase))
         {
+            // Closed first: Windows refuses to delete a file that our FileShare.None handle holds.
+            await output.DisposeAsync();
             File.Delete(path);
             throw new UpdateException("the downloaded file does not match the signed release, so it was not installed.");
         }

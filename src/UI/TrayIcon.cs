@@ -236,12 +236,20 @@ public sealed class TrayIcon : IDisposable
         });
 
     /// <summary>Opens settings.json, writing the current settings first when there is no file
-    /// yet, so the user never gets an empty editor or a "file not found".</summary>
+    /// yet, so the user never gets an empty editor or a "file not found". A fresh Windows has no
+    /// app for .json (ERROR_NO_ASSOCIATION, 1155), so Notepad opens it then.</summary>
     public static void OpenSettingsFile() =>
         Try("Could not open settings.json", () =>
         {
             if (!File.Exists(AppSettings.FilePath)) App.Settings.Save();
-            ShellOpen(AppSettings.FilePath);
+            try
+            {
+                ShellOpen(AppSettings.FilePath);
+            }
+            catch (System.ComponentModel.Win32Exception ex) when (ex.NativeErrorCode == 1155)
+            {
+                Process.Start("notepad.exe", $"\"{AppSettings.FilePath}\"");
+            }
         });
 
     private static void Try(string failure, Action action)
