@@ -103,8 +103,11 @@ public static class CaptureHistory
         }
         catch (Exception ex)
         {
-            // A read or parse failure leaves the history empty for this run.
+            // A read or parse failure leaves the history empty for this run. The next Save
+            // overwrites history.json, so the file is kept as history.broken.json first.
             Log.Error("Could not read history.json", ex);
+            try { File.Copy(FilePath, System.IO.Path.Combine(AppSettings.Dir, "history.broken.json"), overwrite: true); }
+            catch (Exception copyException) { Log.Error("Could not back up the broken history.json", copyException); }
         }
         // Also covers a missing file and a file holding only null.
         return _entries ??= [];

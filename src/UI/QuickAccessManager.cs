@@ -48,10 +48,10 @@ public static class QuickAccessManager
     /// </summary>
     public static async Task HideForCaptureAsync()
     {
-        // Reset first: two captures inside one restore window (the faster-region-capture spec
-        // allows this) would otherwise carry the first run's cards into the second restore.
-        HiddenForCapture.Clear();
-        // Cards not visible now are not recorded, so the restore leaves them hidden.
+        // Not reset: a second hide before the restore (the faster-region-capture spec allows
+        // this) finds the first run's cards already hidden, and they must stay listed so that the
+        // restore brings them back. Other cards not visible now are not recorded, so the restore
+        // leaves them hidden.
         foreach (var card in Cards)
         {
             if (!card.IsVisible) continue;

@@ -46,6 +46,9 @@ public partial class ResultCard : Window
             // Placing happens at Loaded because only then is ActualWidth and ActualHeight the
             // laid-out size.
             Place();
+            // A card replaced before it loaded is already fading out; a fade-in here would take
+            // over that fade and its Completed, and the card would never close.
+            if (_closing) return;
             var dur = TimeSpan.FromMilliseconds(200);
             Slide.BeginAnimation(TranslateTransform.YProperty,
                 new DoubleAnimation(16, 0, new Duration(dur))
@@ -58,8 +61,10 @@ public partial class ResultCard : Window
 
         MouseEnter += (_, _) => _timer.Stop();
         // The full interval restarts on leave. It stays off while keyboard focus is inside, for
-        // example while text is being selected in the body box.
+        // example while text is being selected in the body box, and restarts when focus leaves
+        // with the pointer already outside.
         MouseLeave += (_, _) => { if (!_closing && !IsKeyboardFocusWithin) _timer.Start(); };
+        IsKeyboardFocusWithinChanged += (_, _) => { if (!_closing && !IsKeyboardFocusWithin && !IsMouseOver) _timer.Start(); };
     }
 
     public static void ShowText(string text, System.Drawing.Rectangle? workArea = null)
