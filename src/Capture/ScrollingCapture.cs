@@ -117,7 +117,7 @@ public static class ScrollingCapture
             Rectangle region = _area.ScreenArea;
             // The cursor is parked at half height near the right edge; for example, scale 1.5
             // gives 18 px in from the right, and at very small scales it is never less than 2 px.
-            int parkX = region.Right - Math.Max(2, (int)(12 * _area.Scale));   // 12 device px from the right edge
+            int parkX = region.Right - Math.Max(2, (int)(12 * _area.Scale));   // 12 DIP from the right edge
             int parkY = region.Y + region.Height / 2;
 
             // The cursor stays on the area for the whole capture. Otherwise it
@@ -167,7 +167,7 @@ public static class ScrollingCapture
                 await GrabSettledAsync(grabber, buffer);
                 stitcher.Add(buffer);
 
-                // notches grows with the measured line height. stillCount counts NoChange answers
+                // notches follows the measured scroll per notch. stillCount counts NoChange answers
                 // in a row and is reset only by an added frame.
                 int notches = 1;
                 int stillCount = 0;
@@ -253,11 +253,11 @@ public static class ScrollingCapture
                             SetStatus($"{stitcher.TotalHeight:N0} px  ·  Esc or Stop to finish");
                             // Turn more notches at once, so that one turn moves
                             // about half the height of the area.
-                            double lastLine = Math.Max(1, (double)stitcher.LastShift / notches);
+                            double perNotch = Math.Max(1, (double)stitcher.LastShift / notches);
                             // Example: an 800 px high area that moved 120 px on one notch gives
                             // 800 × 0.5 / 120 ≈ 3.3, so three notches are turned next time; the
                             // result is kept between 1 and 10.
-                            notches = Math.Clamp((int)Math.Round(region.Height * 0.5 / lastLine), 1, 10);
+                            notches = Math.Clamp((int)Math.Round(region.Height * 0.5 / perNotch), 1, 10);
                             if (stitcher.TotalHeight >= maxHeight) { reason = "limit"; break; }
                         }
                         continue;
@@ -322,8 +322,7 @@ public static class ScrollingCapture
         {
             // GA_ROOT walks from the child window under the point to its top-level window, the one
             // that can be given the focus.
-            nint hwnd = WindowFromPoint(new POINT { X = x, Y = y });
-            return GetAncestor(hwnd, GA_ROOT);
+            return GetAncestor(WindowFromPoint(new POINT { X = x, Y = y }), GA_ROOT);
         }
 
         static string ClassName(nint hwnd)

@@ -88,7 +88,7 @@ public sealed class Stitcher
 
         // Both frames are hashed over the same columns, so equal keys mean equal pixels in those
         // columns, barring hash collisions.
-        var (rows, tiles, covered) = Hash(frame, moving);
+        var (rows, tiles, uniform) = Hash(frame, moving);
         var (oldRows, oldTiles, _) = Hash(_last, moving);
 
         // Too few lines changed (a blinking caret, a hover effect): that is
@@ -118,7 +118,7 @@ public sealed class Stitcher
         double bestScore = 0;
         for (int shift = 1; shift < endRow - firstRow; shift++)
         {
-            int lines = 0, identical = 0;
+            int parts = 0, identical = 0;
             for (int row = firstRow; row + shift < endRow; row++)
             {
                 int line = row * Tiles, next = (row + shift) * Tiles;
@@ -126,17 +126,17 @@ public sealed class Stitcher
                 {
                     // A part of one colour says nothing about the scroll:
                     // it would match at any shift.
-                    if (covered[line + t]) continue;
-                    lines++;
+                    if (uniform[line + t]) continue;
+                    parts++;
                     if (tiles[line + t] == oldTiles[next + t]) identical++;
                 }
             }
             // Too few parts to compare are not enough; what counts is the
             // share of identical parts.
-            if (lines < Tiles * 4) continue;
+            if (parts < Tiles * 4) continue;
             // The score is the share of matching parts; for example, 900 matches out of 1000 parts
             // gives 0.9.
-            double score = (double)identical / lines;
+            double score = (double)identical / parts;
             // Example: on a 1000 px area, a shift 100 px away from the last one loses 0.1 × 0.05 =
             // 0.005, enough only to break near ties.
             if (LastShift > 0) score -= Math.Abs(shift - LastShift) / (double)_height * 0.05;   // a slight preference for the last shift
@@ -247,12 +247,12 @@ public sealed class Stitcher
 
     /// <summary>Key per line and per part of a line, from the pixels of the
     /// columns only - the rest of the area did not change.</summary>
-    (ulong[] rows, ulong[] tiles, bool[] covered) Hash(byte[] frame, int[] columns)
+    (ulong[] rows, ulong[] tiles, bool[] uniform) Hash(byte[] frame, int[] columns)
     {
         var f = MemoryMarshal.Cast<byte, uint>(frame.AsSpan(0, _width * _height * 4));
         var rows = new ulong[_height];
         var tiles = new ulong[_height * Tiles];
-        var covered = new bool[_height * Tiles];
+        var uniform = new bool[_height * Tiles];
         int n = columns.Length;
         for (int row = 0; row < _height; row++)
         {
@@ -279,12 +279,12 @@ public sealed class Stitcher
                 // A part that is one colour from one end to the other is
                 // background: it says nothing about a scroll and stays out of
                 // the matching.
-                covered[row * Tiles + t] = solid;
+                uniform[row * Tiles + t] = solid;
                 whole = (whole ^ key) * 1099511628211UL;
             }
             rows[row] = whole;
         }
-        return (rows, tiles, covered);
+        return (rows, tiles, uniform);
     }
 
     byte[] Copy(byte[] frame)

@@ -27,15 +27,14 @@ public static class WindowFinder
                     return true;
 
                 var exStyle = NativeMethods.GetWindowLongPtr(hwnd, NativeMethods.GwlExStyle).ToInt64();
-                // 0x20 is WS_EX_TRANSPARENT. Click-through windows are skipped.
-                if ((exStyle & 0x20L) != 0)
+                // Click-through windows are skipped.
+                if ((exStyle & NativeMethods.WS_EX_TRANSPARENT) != 0)
                     return true;
 
                 className.Clear();
                 _ = NativeMethods.GetClassName(hwnd, className, className.Capacity);
-                var cls = className.ToString();
                 // Desktop shell windows span the whole screen, so they are never offered.
-                if (cls is "Progman" or "WorkerW")
+                if (className.ToString() is "Progman" or "WorkerW")
                     return true;
 
                 // Windows narrower or shorter than 8 pixels are too small to pick.
