@@ -2,7 +2,6 @@ using System.IO;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using Glimp.Editor;
-using AppFiles = System.IO.File;
 
 namespace Glimp.Services;
 
@@ -80,7 +79,7 @@ public sealed class AppSettings
         error = null;
         // Checked before anything is written. The Save at the end of Load creates the file, so
         // this is the only point where a first launch can be told apart.
-        var firstRun = !AppFiles.Exists(FilePath);
+        var firstRun = !File.Exists(FilePath);
         AppSettings? loaded = null;
         if (!firstRun)
         {
@@ -88,7 +87,7 @@ public sealed class AppSettings
             {
                 // A file holding just the JSON literal null deserializes to null rather than
                 // throwing. That case falls through to the defaults below.
-                loaded = JsonSerializer.Deserialize<AppSettings>(AppFiles.ReadAllText(FilePath), JsonOptions);
+                loaded = JsonSerializer.Deserialize<AppSettings>(File.ReadAllText(FilePath), JsonOptions);
             }
             catch (Exception ex)
             {
@@ -106,7 +105,7 @@ public sealed class AppSettings
                         // Runs before any Save, so the copy is of the unparsed original. The
                         // overwrite replaces any earlier backup, so only the latest broken file is
                         // kept.
-                        AppFiles.Copy(FilePath, BrokenFilePath, overwrite: true);
+                        File.Copy(FilePath, BrokenFilePath, overwrite: true);
                         error += " Your file was saved as settings.broken.json.";
                     }
                     catch (Exception backupException)
@@ -201,7 +200,7 @@ public sealed class AppSettings
             Directory.CreateDirectory(Dir);
             // Failures are only logged and Save never throws, so callers can't tell whether the
             // file was written.
-            AppFiles.WriteAllText(FilePath, JsonSerializer.Serialize(this, JsonOptions));
+            File.WriteAllText(FilePath, JsonSerializer.Serialize(this, JsonOptions));
         }
         catch (Exception ex)
         {

@@ -35,8 +35,7 @@ public static class ImageOutput
     {
         // Asking for permanent overrides a disabled SaveToDisk, so an explicit save never lands in
         // the auto-cleaned temp folder.
-        var chosen = App.Settings.SaveToDisk || permanent;
-        var folder = chosen ? App.Settings.SaveFolder : TempFolder;
+        var folder = App.Settings.SaveToDisk || permanent ? App.Settings.SaveFolder : TempFolder;
         if (!TryCreate(folder))
         {
             Log.Info($"Save folder '{folder}' is not usable, falling back to the default");

@@ -45,7 +45,7 @@ public static class OcrService
         // Scale up small captures: the engine reads small text poorly below ~20 px.
         var scale = Math.Max(image.PixelWidth, image.PixelHeight) < 1600 ? 2.0 : 1.0;
 
-        // Never exceed what the engine accepts, and guard empty captures (a cleared clipboard).
+        // Never exceed what the engine accepts, and guard empty captures.
         var max = OcrEngine.MaxImageDimension;
         var longest = Math.Max(image.PixelWidth, image.PixelHeight) * scale;
         // Shrinks the scale so the longest side equals the engine's maximum exactly; this can take

@@ -4,7 +4,7 @@ using ZXing.Common;
 namespace Glimp.Services;
 
 /// <summary>
-/// Reads QR codes and other barcodes ZXing recognizes, so pasted codes can be decoded in place.
+/// Reads QR codes and other barcodes ZXing recognizes, so codes on screen can be decoded in place.
 /// </summary>
 public static class QrService
 {

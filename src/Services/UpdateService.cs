@@ -41,11 +41,11 @@ public static class UpdateService
     /// </summary>
     private sealed class UpdateException(string message) : Exception(message);
 
+    private static readonly TimeSpan CheckEvery = TimeSpan.FromHours(24);
     /// <summary>
     /// After a failed check, LastCheckUtc stays old, so the check is still due, but this gap holds
     /// it back. A failure at 10:00 means hourly ticks skip until 16:00.
     /// </summary>
-    private static readonly TimeSpan CheckEvery = TimeSpan.FromHours(24);
     private static readonly TimeSpan RetryAfterFailure = TimeSpan.FromHours(6);
     private static readonly TimeSpan FirstCheckDelay = TimeSpan.FromSeconds(90);
     /// <summary>
