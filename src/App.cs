@@ -124,7 +124,7 @@ public partial class App : Application
         // A failure here is only logged, so applying the remaining settings still goes ahead.
         try
         {
-            if (Addons.IsOn("clipboard")) ClipboardHistory.Start();
+            if (Addons.IsOn(Addons.Clipboard)) ClipboardHistory.Start();
             else ClipboardHistory.Stop();
         }
         catch (Exception ex)
@@ -151,11 +151,11 @@ public partial class App : Application
         Bind(Settings.HotkeyRepeatArea, () => CaptureService.RepeatLastArea(0), problems);
         Bind(Settings.HotkeyTimedCapture, CaptureService.CaptureWithTimer, problems);
         // Shortcuts of add-ons that are off are neither registered nor checked for duplicates.
-        if (Addons.IsOn("ocr"))      Bind(Settings.HotkeyCaptureText, () => CaptureService.CaptureText(0), problems);
-        if (Addons.IsOn("clipboard")) Bind(Settings.HotkeyClipboardHistory, () => ClipboardWindow.Toggle(true), problems);
-        if (Addons.IsOn("color"))    Bind(Settings.HotkeyColorPicker, CaptureService.PickColor, problems);
-        if (Addons.IsOn("ruler"))    Bind(Settings.HotkeyRuler, CaptureService.MeasureScreen, problems);
-        if (Addons.IsOn("qr"))       Bind(Settings.HotkeyReadQr, () => CaptureService.ReadQrCode(0), problems);
+        if (Addons.IsOn(Addons.TextFromScreen)) Bind(Settings.HotkeyCaptureText, () => CaptureService.CaptureText(0), problems);
+        if (Addons.IsOn(Addons.Clipboard))      Bind(Settings.HotkeyClipboardHistory, () => ClipboardWindow.Toggle(true), problems);
+        if (Addons.IsOn(Addons.ColorPicker))    Bind(Settings.HotkeyColorPicker, CaptureService.PickColor, problems);
+        if (Addons.IsOn(Addons.Ruler))          Bind(Settings.HotkeyRuler, CaptureService.MeasureScreen, problems);
+        if (Addons.IsOn(Addons.QrCode))         Bind(Settings.HotkeyReadQr, () => CaptureService.ReadQrCode(0), problems);
 
         Tray?.UpdateShortcuts(Settings);
 

@@ -139,15 +139,15 @@ public sealed class RecordingSession
         {
             var (mw, mh) = Mp4Encoder.OutputSize(region.Width, region.Height);
             var mp4 = new Mp4Encoder(path, mw, mh, App.Settings.RecordFps);
-            // This await and the delay below are where Stop or Cancel can arrive; the _finishing
-            // checks after each handle that.
+            // This await and the delay below are where Cancel can arrive; the _finishing checks
+            // after each handle that.
             await mp4.StartAsync();
             encoder = mp4;
         }
 
         try
         {
-            // Starting the encoder can take a while; if Stop or Cancel came in meanwhile, don't record at all.
+            // Starting the encoder can take a while; if Cancel came in meanwhile, don't record at all.
             if (_finishing)
             {
                 await DiscardAsync(encoder, path);
@@ -158,19 +158,18 @@ public sealed class RecordingSession
             if (!_gif && (region.Width - encoder.Width <= 1) && (region.Height - encoder.Height <= 1))
                 region = new Rectangle(region.X, region.Y, encoder.Width, encoder.Height);
 
-            bool keys = Addons.IsOn("keys");
+            bool keys = Addons.IsOn(Addons.ClicksAndKeys);
             if (keys)
                 KeyOverlay.Start();
 
-            if (Addons.IsOn("desktop"))
+            if (Addons.IsOn(Addons.CleanDesktop))
             {
                 CleanDesktop.BeginRecording();
                 _desktopHidden = true;
                 await Task.Delay(150);        // let Explorer's window fade out, so the first frame is clean
             }
 
-            // Checked again because the desktop delay was a second chance for Stop or Cancel to
-            // arrive.
+            // Checked again because the desktop delay was a second chance for Cancel to arrive.
             if (_finishing)
             {
                 await DiscardAsync(encoder, path);

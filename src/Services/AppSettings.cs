@@ -172,7 +172,7 @@ public sealed class AppSettings
             if (settings.Legacy != null
                 && settings.Legacy.TryGetValue("ClipboardHistoryEnabled", out var old)
                 && old.ValueKind == JsonValueKind.False)
-                list.Remove("clipboard");
+                list.Remove(Addons.Clipboard);
             settings.EnabledAddons = list;
         }
         // Removed even when the list already existed, so Save never writes the old key back

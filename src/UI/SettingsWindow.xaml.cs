@@ -101,7 +101,7 @@ public partial class SettingsWindow : Window
         SelectSegment(GifFpsPanel, s.GifFps);
         SelectSegment(SelfTimerPanel, s.SelfTimerSeconds);
 
-        ClipEnabledToggle.IsChecked = Addons.IsOn("clipboard");
+        ClipEnabledToggle.IsChecked = Addons.IsOn(Addons.Clipboard);
         BuildAddonCards();
         ClipPersistToggle.IsChecked = s.ClipboardHistoryPersist;
         SelectSegment(ClipSizePanel, s.ClipboardHistorySize);
@@ -161,15 +161,15 @@ public partial class SettingsWindow : Window
 
         // The clipboard toggle mirrors the add-on state, not a setting. Hotkey buttons for add-ons
         // that are off are disabled.
-        var clipboardOn = Addons.IsOn("clipboard");
+        var clipboardOn = Addons.IsOn(Addons.Clipboard);
         ClipEnabledToggle.IsChecked = clipboardOn;
         ClipSizePanel.IsEnabled = clipboardOn;
         ClipPersistToggle.IsEnabled = clipboardOn;
         HotkeyClipboard.IsEnabled = clipboardOn;
-        HotkeyText.IsEnabled = Addons.IsOn("ocr");
-        HotkeyColor.IsEnabled = Addons.IsOn("color");
-        HotkeyRuler.IsEnabled = Addons.IsOn("ruler");
-        HotkeyQr.IsEnabled = Addons.IsOn("qr");
+        HotkeyText.IsEnabled = Addons.IsOn(Addons.TextFromScreen);
+        HotkeyColor.IsEnabled = Addons.IsOn(Addons.ColorPicker);
+        HotkeyRuler.IsEnabled = Addons.IsOn(Addons.Ruler);
+        HotkeyQr.IsEnabled = Addons.IsOn(Addons.QrCode);
     }
 
     void UpdateClipCount()
@@ -481,7 +481,7 @@ public partial class SettingsWindow : Window
         var on = ClipEnabledToggle.IsChecked == true;
         // Set returns false when it refuses to switch the add-on. The toggle is then put back to
         // off.
-        if (!Addons.Set("clipboard", on))
+        if (!Addons.Set(Addons.Clipboard, on))
         {
             ClipEnabledToggle.IsChecked = false;
             MessageBox.Show(this, "Four add-ons are on already. Switch one off in Add-ons first.",
@@ -574,11 +574,11 @@ public partial class SettingsWindow : Window
 
     static string ShortcutOf(string id) => id switch
     {
-        "clipboard" => App.Settings.HotkeyClipboardHistory,
-        "ocr" => App.Settings.HotkeyCaptureText,
-        "color" => App.Settings.HotkeyColorPicker,
-        "ruler" => App.Settings.HotkeyRuler,
-        "qr" => App.Settings.HotkeyReadQr,
+        Addons.Clipboard => App.Settings.HotkeyClipboardHistory,
+        Addons.TextFromScreen => App.Settings.HotkeyCaptureText,
+        Addons.ColorPicker => App.Settings.HotkeyColorPicker,
+        Addons.Ruler => App.Settings.HotkeyRuler,
+        Addons.QrCode => App.Settings.HotkeyReadQr,
         _ => string.Empty
     };
 
