@@ -288,7 +288,7 @@ public partial class ClipboardWindow : Window
                 EditRow(SelectedRow);
                 break;
             case Key.S when control:
-                if (SelectedRow is { } pinned) TogglePin(pinned);
+                if (SelectedRow is { } row) TogglePin(row);
                 break;
             // D1 to D9 map to indexes 0 to 8, the rows numbered 1 to 9.
             case >= Key.D1 and <= Key.D9 when control:

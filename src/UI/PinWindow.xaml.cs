@@ -27,7 +27,7 @@ public partial class PinWindow : Window
     /// Must match the Margin of Picture in the XAML. Every size calculation adds it twice around
     /// the image.
     /// </summary>
-    private const double ShadowMargin = 14;                 // SpaceS {12px} + 2px of shadow bleed each side
+    private const double ShadowMargin = 14;                 // 12 px + 2 px of shadow bleed each side
     private const double MinZoom = 0.10, MaxZoom = 4.0;
 
     private readonly BitmapSource _image;
@@ -192,7 +192,7 @@ public partial class PinWindow : Window
             case Key.Escape: Close(); break;
             case Key.C when mod: Copy(); break;
             case Key.S when mod: SaveAs(); break;
-            case Key.E: Edit(); break;                           // SPEC: E edits the pinned capture
+            case Key.E: Edit(); break;                           // E edits the pinned capture
             case Key.D0 or Key.NumPad0: SetZoom(1.0, null); break;   // actual size
             case Key.OemPlus or Key.Add: SetZoom(_zoom * 1.1, null); break;
             case Key.OemMinus or Key.Subtract: SetZoom(_zoom / 1.1, null); break;
@@ -243,7 +243,7 @@ public partial class PinWindow : Window
     private void Edit()
     {
         // Same image at the same scale, so it edits at the same apparent size. No source path
-        // (it came from the screen), so ⌘S defaults to the save folder.
+        // (it came from the screen), so Ctrl+S defaults to the save folder.
         EditorWindow.Open(_image, sourcePath: null, uiScale: _uiScale);
         // The editor takes over the capture, so the pin goes away.
         Close();
@@ -262,8 +262,8 @@ public partial class PinWindow : Window
         // cultures.
         if (sender is System.Windows.Controls.MenuItem mi && mi.Tag is string tag &&
             double.TryParse(tag, System.Globalization.NumberStyles.Float,
-                System.Globalization.CultureInfo.InvariantCulture, out var pct))
-            SetOpacity(pct);
+                System.Globalization.CultureInfo.InvariantCulture, out var opacity))
+            SetOpacity(opacity);
     }
 
     public static int Count => Pins.Count;

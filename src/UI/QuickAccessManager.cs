@@ -5,10 +5,10 @@ namespace Glimp.UI;
 /// <summary>CleanShot/Shottr Quick Access: a vertical stack of floating cards at the lower-left of
 /// the display a capture was taken on, newest at the bottom. Several can be open at once; the cards
 /// are movable and closable individually, and — by design — never appear in a screenshot
-/// (<see cref="QuickAccessWindow"/> sets WDA_EXCLUDEFROMCAPTURE, UI spec §Mechanics).</summary>
+/// (<see cref="QuickAccessWindow"/> sets WDA_EXCLUDEFROMCAPTURE).</summary>
 public static class QuickAccessManager
 {
-    private const int MaxCards = 5; // spec: stack capped, oldest scrolls off
+    private const int MaxCards = 5; // stack capped, the oldest card closes
     private const double GapDip = 2;
 
     /// <summary>
@@ -48,10 +48,9 @@ public static class QuickAccessManager
     /// </summary>
     public static async Task HideForCaptureAsync()
     {
-        // Not reset: a second hide before the restore (the faster-region-capture spec allows
-        // this) finds the first run's cards already hidden, and they must stay listed so that the
-        // restore brings them back. Other cards not visible now are not recorded, so the restore
-        // leaves them hidden.
+        // Not reset: a second hide before the restore finds the first run's cards already hidden,
+        // and they must stay listed so that the restore brings them back. Other cards not visible
+        // now are not recorded, so the restore leaves them hidden.
         foreach (var card in Cards)
         {
             if (!card.IsVisible) continue;

@@ -71,7 +71,7 @@ public partial class QuickAccessWindow : Window
 
         if (item.IsRecording)
         {
-            // A recording has nothing to copy, pin, or send to the editor. The
+            // A recording has no text to copy and nothing to pin or send to the editor. The
             // actions that do not apply are hidden rather than left to fail.
             TextButton.Visibility = Visibility.Collapsed;
             PinButton.Visibility = Visibility.Collapsed;
@@ -188,7 +188,7 @@ public partial class QuickAccessWindow : Window
         // A capture with no file on disk offers nothing to drag.
         if (!File.Exists(Item.FilePath)) return;
 
-        // A capture carries both on purpose: the PNG payload suits a paste target
+        // A capture carries both on purpose: the image suits a drop target
         // that takes an image, and the file list suits one that takes a file, so the
         // receiving app can pick whichever it understands.
         var data = new DataObject();
