@@ -48,7 +48,7 @@ public sealed class BeautifyStyle
     public int Shadow { get; set; } = 1;
     public string Ratio { get; set; } = "Auto";
 
-    /// <summary>Re-run the backdrop of every capture you edit, not just this one.</summary>
+    /// <summary>Gives every new capture this backdrop when it is taken, not just this one.</summary>
     public bool ApplyToEveryCapture { get; set; }
 
     public BeautifyStyle Clone() => (BeautifyStyle)MemberwiseClone();

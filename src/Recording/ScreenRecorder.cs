@@ -65,7 +65,7 @@ public sealed class ScreenRecorder
     /// <summary>The first grabbed frame, kept so it can double as the saved file's thumbnail.</summary>
     public byte[]? FirstFrame { get; private set; }
 
-    /// <summary>Clicks and typed keys drawn onto the recording.</summary>
+    /// <summary>Clicks and shortcuts drawn onto the recording.</summary>
     public bool ShowClicksAndKeys { get; init; }
 
     public void Start()
@@ -73,7 +73,7 @@ public sealed class ScreenRecorder
         // Paired with EndPreciseTiming in StopAsync.
         ScreenGrabber.BeginPreciseTiming();
         _clock.Start();
-        // Above normal so a busy desktop makes the recorder wait rather than the video getting choppy.
+        // Above normal so on a busy desktop other work waits for the recorder, not the video getting choppy.
         _thread = new Thread(Run) { IsBackground = true, Name = "Glimp recorder", Priority = ThreadPriority.AboveNormal };
         _thread.Start();
     }
