@@ -164,7 +164,7 @@ public sealed class RecordingSession
 
             if (Addons.IsOn(Addons.CleanDesktop))
             {
-                CleanDesktop.BeginRecording();
+                CleanDesktop.Begin();
                 _desktopHidden = true;
                 await Task.Delay(150);        // let Explorer's window fade out, so the first frame is clean
             }
@@ -327,7 +327,7 @@ public sealed class RecordingSession
         KeyOverlay.Stop();
         if (_desktopHidden)
         {
-            CleanDesktop.EndRecording();
+            CleanDesktop.End();
             _desktopHidden = false;
         }
         _bar.Close();

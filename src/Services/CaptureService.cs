@@ -294,7 +294,7 @@ public static class CaptureService
     static async Task<byte[]> ReadScreenAsync(Rectangle area, int delay)
     {
         bool clean = Addons.IsOn(Addons.CleanDesktop);
-        if (clean) CleanDesktop.BeginRecording();
+        if (clean) CleanDesktop.Begin();
         try
         {
             // The menu fading out and Explorer redrawing without its icons (about 150 ms, as for a
@@ -310,7 +310,7 @@ public static class CaptureService
         }
         finally
         {
-            if (clean) CleanDesktop.EndRecording();
+            if (clean) CleanDesktop.End();
         }
     }
 

@@ -23,7 +23,7 @@ public static class CleanDesktop
     /// <summary>The list view Glimp hid, or 0: only it is shown again, never icons the user hid.</summary>
     private static nint _hidden;
 
-    public static void BeginRecording()
+    public static void Begin()
     {
         if (_depth++ > 0) return;
         var icons = FindDesktopIcons();
@@ -36,7 +36,7 @@ public static class CleanDesktop
         }
     }
 
-    public static void EndRecording()
+    public static void End()
     {
         // An End without a Begin is ignored, so the count never goes below zero.
         if (_depth == 0 || --_depth > 0) return;
